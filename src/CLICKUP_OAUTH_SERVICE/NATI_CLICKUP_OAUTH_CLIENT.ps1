@@ -1,0 +1,1 @@
+# NATI_CLICKUP_OAUTH_CLIENT.ps1: cliente OAuth do ClickUp.

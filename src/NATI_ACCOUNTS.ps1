@@ -1,0 +1,1 @@
+# NATI_ACCOUNTS.ps1: contas do usuario conectadas a NATI.

@@ -1,0 +1,1 @@
+# NATI_BETA_SUPPORT.ps1: suporte das funcoes beta da NATI.
