@@ -1,4 +1,4 @@
-# NATI_V5_MVP.ps1: janela principal da NATI. Com -UiTestMode deixa $form pronta e fechada para quem a chamou.
+# NATI_V5_MVP.ps1: janela principal da NATI. Com -UiTestMode deixa $form pronta, sem exibir, para quem a chamou.
 param([switch]$UiTestMode)
 Add-Type -AssemblyName System.Windows.Forms, System.Drawing
 

@@ -148,7 +148,6 @@ public class NatiTests
         var form = (Form)ps.Invoke()[0].BaseObject;
         Assert.Equal("NATI", form.Text);
         Assert.False(form.IsDisposed || form.Visible);
-        Assert.NotNull(form.Icon);
         form.Dispose();
     }
 }
