@@ -193,7 +193,7 @@ $form.Show();[Windows.Forms.Application]::DoEvents();$form.Close();$form.Dispose
             string code = "NATI_START_FAILED";
             if (selfTest)
             {
-                if (exception is RuntimeException) { ErrorRecord error = ((RuntimeException)exception).ErrorRecord; code = code + ";CATEGORY=" + error.CategoryInfo.Category + ";LINE=" + (error.InvocationInfo == null ? 0 : error.InvocationInfo.ScriptLineNumber); }
+                if (exception is RuntimeException runtimeException) { ErrorRecord error = runtimeException.ErrorRecord; code = code + ";CATEGORY=" + error.CategoryInfo.Category + ";LINE=" + (error.InvocationInfo == null ? 0 : error.InvocationInfo.ScriptLineNumber); }
                 File.WriteAllText(Path.Combine(testRoot, "nati-host-check.txt"), code);
             }
             else MessageBox.Show("A NATI nao conseguiu iniciar. Verifique se outra instancia utiliza o servico local. Codigo: " + code, "NATI", MessageBoxButtons.OK, MessageBoxIcon.Error);
