@@ -155,8 +155,7 @@ public static class NatiRuntime
             }
             // Keyed by the user's SID in the session-local namespace, so one instance per user per
             // session.
-            string instanceName = "Local\\NATI.Desktop." + WindowsIdentity.GetCurrent().User.Value;
-            mutex = new Mutex(false, instanceName);
+            mutex = new Mutex(false, "Local\\NATI.Desktop." + WindowsIdentity.GetCurrent().User.Value);
             // WaitOne(0) never blocks. An abandoned mutex still grants ownership, so a crashed
             // earlier instance does not lock the user out.
             try { owned = mutex.WaitOne(0); } catch (AbandonedMutexException) { owned = true; }
